@@ -102,7 +102,7 @@ namespace SimpleAdventureGameMaker
 					Window.Text = Manager.Literater.Read<string>();
 					// Loose-file fallback looks in a folder named after the executable, such as
 					// game.exe falling back to game\.
-					Manager.Sets(System.IO.Path.Combine(GetWithoutExtension(System.Windows.Forms.Application.ExecutablePath), ""));
+					Manager.Sets(GetWithoutExtension(System.Windows.Forms.Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar);
 					// Each entry header is followed directly by its bytes; store the data
 					// position, then skip Size bytes to reach the next header.
 					for(int i = Manager.Literater.Read<int>(); 0 < i; i--)

@@ -21,7 +21,7 @@ namespace SimpleAdventureGameMaker
 				// Append mode starts at end of file, so this is the offset of the title string the
 				// loader jumps to.
 				long begin = result.Position;
-				var paths = Directory.GetFiles(folderPath + "\\", "*", SearchOption.AllDirectories);
+				var paths = Directory.GetFiles(folderPath + Path.DirectorySeparatorChar, "*", SearchOption.AllDirectories);
 				// Write order must match the loader: title, count, header and bytes per file,
 				// start name, begin offset, mark.
 				result.Write(Path.GetFileName(folderPath));

@@ -265,6 +265,33 @@ namespace SimpleAdventureGameMaker
                 return "";
             });
 
+            // 変数
+            Add("$", (close, args) =>
+            {
+                if (close)
+                {
+                    ThrowCloseNotImplementedException(args[0]);
+                    return "";
+                }
+                // "$name=value" keeps the value under that name, replacing an earlier one;
+                // "$name" puts the value into the text.
+                string name = args[1].GetString();
+                Variable variable = Memory.VariableList.Find(v => v.Name == name);
+                if (args.Length > 2)
+                {
+                    Memory.VariableList.Remove(variable);
+                    args[2].Name = name;
+                    Memory.VariableList.Add(args[2]);
+                    return "";
+                }
+                if (variable == null)
+                {
+                    Program.Throw(new ArgumentException("変数\"" + name + "\"は定義されていません！"));
+                    return "";
+                }
+                return variable.GetString();
+            });
+
             // 画像
             Add("BG", (close, args) =>
             {
@@ -466,13 +493,13 @@ namespace SimpleAdventureGameMaker
                 Memory.AddData(new TextData(new TextChange(Memory.FontName, Memory.FontHeight, !close, Memory.FontItalic, Memory.FontUnderline, Memory.FontStrikeout, Memory.TextColor, Memory.ShadowColor, Memory.Align)));
                 // The bold, italic, underline and strikeout tags may wrap inline text: "<F=text>"
                 // queues the text and then the closing form. Because both go to the front of the
-                // queue, the close is pushed after the text but runs after it.
+                // queue, the close is pushed before the text so that it runs after it.
                 if (!close && args.Length > 1)
                 {
-                    Memory.AddReadysFirst(args[1].GetString());
                     // This passes the whole args array, not a single argument. The closing call
                     // therefore receives the same command name in args[0].
                     CallCommand(true, args);
+                    Memory.AddReadysFirst(args[1].GetString());
                 }
                 return "";
             });
@@ -481,8 +508,8 @@ namespace SimpleAdventureGameMaker
                 Memory.AddData(new TextData(new TextChange(Memory.FontName, Memory.FontHeight, Memory.FontBold, !close, Memory.FontUnderline, Memory.FontStrikeout, Memory.TextColor, Memory.ShadowColor, Memory.Align)));
                 if (!close && args.Length > 1)
                 {
-                    Memory.AddReadysFirst(args[1].GetString());
                     CallCommand(true, args);
+                    Memory.AddReadysFirst(args[1].GetString());
                 }
                 return "";
             });
@@ -491,8 +518,8 @@ namespace SimpleAdventureGameMaker
                 Memory.AddData(new TextData(new TextChange(Memory.FontName, Memory.FontHeight, Memory.FontBold, Memory.FontItalic, !close, Memory.FontStrikeout, Memory.TextColor, Memory.ShadowColor, Memory.Align)));
                 if (!close && args.Length > 1)
                 {
-                    Memory.AddReadysFirst(args[1].GetString());
                     CallCommand(true, args);
+                    Memory.AddReadysFirst(args[1].GetString());
                 }
                 return "";
             });
@@ -501,8 +528,8 @@ namespace SimpleAdventureGameMaker
                 Memory.AddData(new TextData(new TextChange(Memory.FontName, Memory.FontHeight, Memory.FontBold, Memory.FontItalic, Memory.FontUnderline, !close, Memory.TextColor, Memory.ShadowColor, Memory.Align)));
                 if (!close && args.Length > 1)
                 {
-                    Memory.AddReadysFirst(args[1].GetString());
                     CallCommand(true, args);
+                    Memory.AddReadysFirst(args[1].GetString());
                 }
                 return "";
             });
@@ -1074,7 +1101,12 @@ namespace SimpleAdventureGameMaker
                 LoadNowText(NowSAGMText.Name);
             }
             public void PopText()
-            { TextDeque.RemoveFirst(); }
+            {
+                // The script now on top goes on from its saved offset in its own text.
+                TextDeque.RemoveFirst();
+                if (TextDeque.Count > 0)
+                    LoadNowText(NowSAGMText.Name);
+            }
             public void PopTextAll()
             { TextDeque.Clear(); }
         }
@@ -1179,6 +1211,20 @@ namespace SimpleAdventureGameMaker
             }
             Memory.AddReady(new TextDataReady(close, args.ToArray()));
         }
+        private void ReadCharacter()
+        {
+            char chr = Memory.NowText[Memory.NowCurrent++];
+            // Outside a comment, one script character is read per frame. A tag is fully parsed
+            // at once. A run of consecutive hash marks outside a tag is skipped, and the
+            // character after the run is consumed with it.
+            if (Program.IsEqualIgnoreWidthAndCase(chr, CharBegin))
+                AnalyzeCommand();
+            else if (Program.IsEqualIgnoreWidthAndCase(chr, CharString))
+                while (Program.IsEqualIgnoreWidthAndCase(Memory.NowText[Memory.NowCurrent++], CharString))
+                    ;
+            else
+                Memory.AddReady(new TextDataReady(chr));
+        }
         private void Calc()
         {
             // CursorTime cycles through 0 to CursorTimeLimit-1 and drives the blinking wait cursor
@@ -1231,19 +1277,7 @@ namespace SimpleAdventureGameMaker
                 return;
             }
             if (Memory.NowCurrent < Memory.NowText.Length)
-            {
-                char chr = Memory.NowText[Memory.NowCurrent++];
-                // Exactly one script character is read per frame. A tag is fully parsed at once. A
-                // run of consecutive hash marks outside a tag is skipped, and the character after
-                // the run is consumed with it.
-                if (Program.IsEqualIgnoreWidthAndCase(chr, CharBegin))
-                    AnalyzeCommand();
-                else if (Program.IsEqualIgnoreWidthAndCase(chr, CharString))
-                    while (Program.IsEqualIgnoreWidthAndCase(Memory.NowText[Memory.NowCurrent++], CharString))
-                        ;
-                else
-                    Memory.AddReady(new TextDataReady(chr));
-            }
+                ReadCharacter();
             // Nothing is drawn into the line buffer this frame when the ready queue is empty, for
             // example right after a tag that queued no output.
             if (Memory.ReadyCount == 0)
@@ -1255,9 +1289,9 @@ namespace SimpleAdventureGameMaker
                 if (tdr.Character == '\0') {
                     string command = Program.Narrow(tdr.Args[0].GetString());
                     // While a comment is open, every command is swallowed except the closing
-                    // comment tag. The loop keeps popping entries until the comment ends, so
-                    // commented-out text costs no frames. This loop assumes the queue still holds
-                    // an entry whenever IsComment is true.
+                    // comment tag. The loop keeps popping entries until the comment ends, reading
+                    // on through the script when the queue runs dry, so commented-out text costs
+                    // no frames.
                     if (!IsComment || ((tdr.Character == '\0') && tdr.Close && command == CommandComment))
                         Memory.AddReadysFirst(CommandHash[command](tdr.Close, tdr.Args));
                 }
@@ -1317,7 +1351,9 @@ namespace SimpleAdventureGameMaker
                         break;
                     } while (true);
                 }
-            } while (IsComment);
+                while (IsComment && Memory.ReadyCount == 0 && Memory.NowCurrent < Memory.NowText.Length)
+                    ReadCharacter();
+            } while (IsComment && Memory.ReadyCount > 0);
         }
         private void Draw(System.Drawing.Graphics g)
         {
@@ -1342,7 +1378,19 @@ namespace SimpleAdventureGameMaker
                 while (lines.MoveNext())
                 {
                     TextDataLine textLine = lines.Current;
-                    indent = textLine.Indent;
+                    // A line takes the alignment in force at its first character. Its free
+                    // half-width cells go before it for Right, half of them for Centered, and
+                    // are shared between the gaps of its characters for Justified.
+                    Align align = Memory.Align;
+                    int chars = 0;
+                    int gap = 0;
+                    foreach (TextData data in textLine.DataList)
+                        if (data.Change == null)
+                            chars++;
+                        else if (chars == 0)
+                            align = data.Change.Align;
+                    int free = Memory.TextCols - textLine.Indent - textLine.GetByteLength();
+                    indent = textLine.Indent + ((align == Align.Right) ? free : (align == Align.Centered) ? free / 2 : 0);
                     // Each line is LineHeight tall, which is the ruby height plus the font height.
                     // The baseline sits below a band of ruby height. With the 32-pixel font, line
                     // 2 starts at 2*48+16+TextTop.
@@ -1377,6 +1425,8 @@ namespace SimpleAdventureGameMaker
                         {
                             DrawShadowString(hdc, data.Character + "", textColor, shadowColor, x, y);
                             indent += data.ByteLength;
+                            if (align == Align.Justified && ++gap < chars)
+                                indent += free * gap / (chars - 1) - free * (gap - 1) / (chars - 1);
                         }
                     }
                 }

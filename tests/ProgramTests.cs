@@ -103,28 +103,29 @@ namespace SimpleAdventureGameMaker.Tests
 		}
 		
 		/// <summary>
-		/// Plays a packed game and returns whether the screen showed pixels of that colour while
-		/// its window, named after its folder, was open; the game must end by itself.
+		/// Plays a packed game, which must end by itself, and returns whether the screen showed
+		/// pixels of that colour while a window named after its folder was open.
 		/// </summary>
 		private static bool PlayShows(string game, Func<Color, bool> wanted)
 		{
-			bool seen = false;
+			bool seen = false, named = false;
 			using(var process = Game.Start(game))
 			{
-				Assert.NotEqual("", WaitForWindow("^" + Path.GetFileNameWithoutExtension(game) + "$"));
 				var bounds = Screen.PrimaryScreen.Bounds;
 				using(var screen = new Bitmap(bounds.Width, bounds.Height))
 				using(var g = Graphics.FromImage(screen))
-					for(var deadline = DateTime.Now.AddSeconds(20); !seen && !process.HasExited && DateTime.Now < deadline; )
+					for(var deadline = DateTime.Now.AddSeconds(20); !(seen && named) && !process.HasExited && DateTime.Now < deadline; )
 					{
+						named |= Game.Xdotool("search --name \"^" + Path.GetFileNameWithoutExtension(game) + "$\"") != "";
 						g.CopyFromScreen(0, 0, 0, 0, bounds.Size);
 						for(int x = 0; x < bounds.Width && !seen; x += 2)
 							for(int y = 0; y < bounds.Height && !seen; y += 2)
-								seen = wanted(screen.GetPixel(x, y));
+								seen = named && wanted(screen.GetPixel(x, y));
 					}
 				Assert.True(process.WaitForExit(30000));
 				Assert.Equal(0, process.ExitCode);
 			}
+			Assert.True(named);
 			return seen;
 		}
 		

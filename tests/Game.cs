@@ -67,10 +67,10 @@ namespace SimpleAdventureGameMaker.Tests
 		public static List<string> Lines(SAGM sagm)
 		{
 			var lines = new List<string>();
-			for(var e = sagm.Memory.GetLineEnumerator(); e.MoveNext(); )
+			foreach(var line in DataLines(sagm))
 			{
 				var text = new StringBuilder();
-				foreach(var data in e.Current.DataList)
+				foreach(var data in line.DataList)
 				{
 					if(data.Change != null)
 						text.Append("[" + (data.Change.Bold ? "F" : "") + (data.Change.Italic ? "I" : "")
@@ -82,6 +82,13 @@ namespace SimpleAdventureGameMaker.Tests
 				}
 				lines.Add(text.ToString());
 			}
+			return lines;
+		}
+		
+		public static List<SAGM.TextDataLine> DataLines(SAGM sagm)
+		{
+			var lines = new List<SAGM.TextDataLine>();
+			for(var e = sagm.Memory.GetLineEnumerator(); e.MoveNext(); ) { lines.Add(e.Current); }
 			return lines;
 		}
 		

@@ -55,11 +55,10 @@ namespace SimpleAdventureGameMaker.Tests
 		}
 		
 		/// <summary>
-		/// Packs a folder holding $title.txt with SAGM.exe and returns the game's path.
+		/// Packs the folder with SAGM.exe, puts the DLL map beside the game and returns its path.
 		/// </summary>
-		private static string Pack(string title)
+		private static string Pack(string folder)
 		{
-			var folder = Game.Folder("$title", title);
 			using(var process = Game.Start(Sagm, folder))
 			{
 				Assert.True(process.WaitForExit(30000));
@@ -75,10 +74,9 @@ namespace SimpleAdventureGameMaker.Tests
 			var folder = Game.Folder("$title", "Hello<JUMP=room>", "room", "Room");
 			Directory.CreateDirectory(Path.Combine(folder, "sub"));
 			File.WriteAllBytes(Path.Combine(folder, "sub", "pic.png"), new byte[] { 1, 2, 3 });
-			using(var process = Game.Start(Sagm, folder)) { Assert.True(process.WaitForExit(30000)); }
 			using(var game = new FileLiterater())
 			{
-				game.OpenRead(folder + ".exe");
+				game.OpenRead(Pack(folder));
 				game.Seek(-Program.SAGMMark.Length - 1, SeekOrigin.End);
 				Assert.Equal(Program.SAGMMark, game.Read<string>());
 				game.Seek(-sizeof(long) - Program.SAGMMark.Length - 1, SeekOrigin.End);
@@ -132,7 +130,7 @@ namespace SimpleAdventureGameMaker.Tests
 		[Fact]
 		public void PackedGamePlaysItsTitleFromThePackage()
 		{
-			var game = Pack("Packed text<W=60>");
+			var game = Pack(Game.Folder("$title", "Packed text<W=60>"));
 			Directory.Delete(Path.ChangeExtension(game, null), true);
 			Assert.True(PlayShows(game, c => c.GetBrightness() > 0.9f));
 		}
@@ -140,7 +138,7 @@ namespace SimpleAdventureGameMaker.Tests
 		[Fact]
 		public void PackedGameFindsAMissingPictureInItsFolder()
 		{
-			var game = Pack("<BG=pic>x<W=60>");
+			var game = Pack(Game.Folder("$title", "<BG=pic>x<W=60>"));
 			Game.SaveRedPicture(Path.Combine(Path.ChangeExtension(game, null), "pic.png"));
 			Assert.True(PlayShows(game, c => c.ToArgb() == Color.Red.ToArgb()));
 		}

@@ -122,8 +122,7 @@ namespace SimpleAdventureGameMaker.Tests
 		{
 			var sagm = Game.Play(Game.Folder("main", "<F>a<%F><I>b<U>c<S>d<R>e<COLOR=0xFF0000>f<T>\ng<DEFAULT>h"));
 			Assert.Equal(new[] { "[][F]a[][I]b[IU]c[IUS]d[]e[]f", "g[][][]h" }, Game.Lines(sagm));
-			var lines = new List<SAGM.TextDataLine>();
-			for(var e = sagm.Memory.GetLineEnumerator(); e.MoveNext(); ) { lines.Add(e.Current); }
+			var lines = Game.DataLines(sagm);
 			var color = lines[0].DataList[lines[0].DataList.Count - 2].Change;
 			Assert.Equal(new[] { Color.Red.ToArgb(), Color.Cyan.ToArgb() }, new[] { color.TextColor.ToArgb(), color.ShadowColor.ToArgb() });
 			Assert.Equal(8, lines[1].Indent);

@@ -1214,7 +1214,8 @@ namespace SimpleAdventureGameMaker
         private void ReadCharacter()
         {
             char chr = Memory.NowText[Memory.NowCurrent++];
-            // Outside a comment, one script character is read per frame. A tag is fully parsed
+            // Outside a comment, one script character is read per frame, and only once the ready
+            // queue is empty, so reading never runs ahead of the output. A tag is fully parsed
             // at once. A run of consecutive hash marks outside a tag is skipped, and the
             // character after the run is consumed with it.
             if (Program.IsEqualIgnoreWidthAndCase(chr, CharBegin))
@@ -1276,7 +1277,7 @@ namespace SimpleAdventureGameMaker
                 { Memory.ClearLines(); Memory.Wait += 2; }
                 return;
             }
-            if (Memory.NowCurrent < Memory.NowText.Length)
+            if (Memory.ReadyCount == 0 && Memory.NowCurrent < Memory.NowText.Length)
                 ReadCharacter();
             // Nothing is drawn into the line buffer this frame when the ready queue is empty, for
             // example right after a tag that queued no output.

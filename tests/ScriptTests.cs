@@ -160,6 +160,7 @@ namespace SimpleAdventureGameMaker.Tests
 			Assert.Equal(new[] { "[]ABC" }, Game.Lines(jump));
 			Assert.Equal(0, jump.Memory.TextCount);
 			Assert.Equal(new[] { "[]ABCD" }, Game.Lines(Game.Play(Game.Folder("main", "A<JUMP=sub>D", "sub", "B<CHANGE=other>", "other", "C"))));
+			Assert.Equal(new[] { "[]漢(2:かんじ)字をB続きの文" }, Game.Lines(Game.Play(Game.Folder("main", "<?漢字=かんじ>を<JUMP=sub>続きの文", "sub", "B"))));
 		}
 		
 		[Fact]

@@ -55,7 +55,7 @@ namespace SimpleAdventureGameMaker
 			}
 			set
 			{
-				Value = 1f;
+				Value = value ? 1f : 0f;
 			}
 		}
 		public int Time { get; private set; }

@@ -67,9 +67,9 @@ namespace SimpleAdventureGameMaker
 			{
 				SAGMContent content = r as SAGMContent;
 				FileLiterater fl = new FileLiterater();
-				// Packaged music is copied to a temp file because PlaySound with SND_FILENAME
-				// plays only from a file path.
-				fl.OpenWrite(temp = Program.SAGMTempDirectory + content.Extension);
+				// Packaged music is copied to a temp file of its own because PlaySound with
+				// SND_FILENAME plays only from a file path.
+				fl.OpenWrite(temp = Program.SAGMTempDirectory + Guid.NewGuid().ToString("N") + content.Extension);
 				fl.WriteBytes(Program.Manager.Literater.ReadBytes(content.Size));
 				fl.Close();
 				path = temp;
@@ -83,7 +83,6 @@ namespace SimpleAdventureGameMaker
 		
 		public override void Play()
 		{
-			MessageBox.Show(path);
 			SAGM.PlaySound(path, IntPtr.Zero, SAGM.PlaySoundFlags.SND_ASYNC | SAGM.PlaySoundFlags.SND_FILENAME);
 			State = AudioState.Playing;
 		}
@@ -133,7 +132,9 @@ namespace SimpleAdventureGameMaker
 		
 		public override void Play()
 		{
-			sound.Play();
+			// A sound that was not found is null; its error box has already closed the window.
+			if (sound != null)
+				sound.Play();
 			State = AudioState.Playing;
 		}
 		public override void Loop()

@@ -684,16 +684,20 @@ namespace SimpleAdventureGameMaker
             public override void ReadWrite(FileLiterater fl)
             {
                 fl.ReadWrite(ref Character);
+                fl.ReadWrite(ref Close);
                 if (fl.IsRead)
                 {
-                    // Close and Ruby are not stored. A loaded queued entry is always an opening
-                    // command or a plain character without furigana.
+                    if (fl.Read<bool>())
+                        Ruby = fl.ReadNew<TextRuby>();
                     Args = new Variable[fl.Read<int>()];
                     for (int argc = 0; argc < Args.Length; argc++)
                         Args[argc] = Variable.Read(fl);
                 }
                 else
                 {
+                    fl.Write(Ruby != null);
+                    if (Ruby != null)
+                        fl.Write(Ruby);
                     fl.Write(Args.Length);
                     for (int argc = 0; argc < Args.Length; argc++)
                         Variable.Write(fl, Args[argc]);
@@ -730,6 +734,7 @@ namespace SimpleAdventureGameMaker
                 fl.ReadWrite(ref Italic);
                 fl.ReadWrite(ref Underline);
                 fl.ReadWrite(ref Strikeout);
+                fl.ReadWrite(ref Align);
                 if (fl.IsRead)
                 {
                     TextColor = System.Drawing.Color.FromArgb(fl.Read<int>());
@@ -910,10 +915,10 @@ namespace SimpleAdventureGameMaker
 
             public override void ReadWrite(FileLiterater fl)
             {
-                // Loading first disposes the fonts, pictures and audio owned by this instance. The
-                // writing path also runs Dispose, and after that it reads FontName from a disposed
-                // Font.
-                Dispose();
+                // Loading first disposes the fonts, pictures and audio owned by this instance, and
+                // makes the fonts again from the saved values.
+                if (fl.IsRead)
+                    Dispose();
                 fl.ReadWriteCollectionNew(TextDeque);
                 fl.ReadWriteCollectionNew(LineDeque);
                 fl.ReadWriteCollectionNew(ReadyDeque);
@@ -940,12 +945,7 @@ namespace SimpleAdventureGameMaker
                     // The script text is not saved. It is reloaded from the top script's name, and
                     // the saved Current offset is applied to the fresh text.
                     LoadNowText(NowSAGMText.Name);
-                    FontName = fl.Read<string>();
-                    FontHeight = fl.Read<int>();
-                    FontBold = fl.Read<bool>();
-                    FontItalic = fl.Read<bool>();
-                    FontUnderline = fl.Read<bool>();
-                    FontStrikeout = fl.Read<bool>();
+                    ChangeFont(fl.Read<string>(), fl.Read<int>(), fl.Read<bool>(), fl.Read<bool>(), fl.Read<bool>(), fl.Read<bool>());
                     VariableList.Clear();
                     for (int count = fl.Read<int>(); count > 0; VariableList.Add(Variable.Read(fl)), count--)
                         ;
@@ -1435,12 +1435,12 @@ namespace SimpleAdventureGameMaker
                 // character on the last line.
                 if (Memory.Wait < 0)
                     DrawShadowString(hdc, (CursorTime / 4 % 2 == 0) ? "▽" : "　", textColor, shadowColor, indent * Memory.FontWidth + Memory.TextLeft, line * Memory.LineHeight + Memory.RubyFontHeight + Memory.TextTop);
+                DeleteObject(SelectObject(hdc, oldObject));
                 // The DC is released before FillRectangle, because GDI+ drawing calls fail while
                 // GetHdc is outstanding.
                 g.ReleaseHdc();
                 if (Memory.Fade > 0)
                     g.FillRectangle(sb, Form.ClientRectangle);
-                DeleteObject(SelectObject(hdc, oldObject));
             }
         }
         public void DrawShadowString(IntPtr hdc, string s, int textColor, int shadowColor, int x, int y)
@@ -1535,6 +1535,8 @@ namespace SimpleAdventureGameMaker
                 }
                 Delay += 1;
             }
+            graphicsMain.Dispose();
+            graphicsBack.Dispose();
         }
     }
 }

@@ -71,8 +71,9 @@ namespace SimpleAdventureGameMaker
 			System.Drawing.Image image;
 			if(content != null)
 			{
-				using(var stream = new System.IO.MemoryStream(Literater.ReadBytes(content.Size)))
-					image = System.Drawing.Image.FromStream(stream);
+				// The image reads from its stream for as long as it lives, so the stream is left
+				// open.
+				image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(Literater.ReadBytes(content.Size)));
 			}
 			else
 			{
@@ -92,8 +93,7 @@ namespace SimpleAdventureGameMaker
 			var content = SeekToFileOf(pathWithoutExtension, SAGMContentExtensions.Sound);
 			if(content != null)
 				return new System.Media.SoundPlayer(new System.IO.MemoryStream(Literater.ReadBytes(content.Size)));
-			// Null from FindFile only fails when the sound is loaded or played, not here.
-			try { return new System.Media.SoundPlayer(FindFile(pathWithoutExtension, SAGMContentExtensions.Sound)); }
+			try { return new System.Media.SoundPlayer(FindFile(pathWithoutExtension, SAGMContentExtensions.Sound) ?? throw new System.IO.FileNotFoundException()); }
 			catch
 			{
 				Program.Throw(new System.IO.FileNotFoundException(
@@ -109,9 +109,7 @@ namespace SimpleAdventureGameMaker
 		{
 			var content = SeekToFileOf(pathWithoutExtension, SAGMContentExtensions.Music);
 			if(content != null) return content;
-			// FindFile does not throw when nothing is found, so this path returns null without an
-			// error box.
-			try { return FindFile(pathWithoutExtension, SAGMContentExtensions.Music); }
+			try { return FindFile(pathWithoutExtension, SAGMContentExtensions.Music) ?? throw new System.IO.FileNotFoundException(); }
 			catch
 			{
 				Program.Throw(new System.IO.FileNotFoundException(

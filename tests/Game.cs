@@ -119,13 +119,20 @@ namespace SimpleAdventureGameMaker.Tests
 		}
 		
 		/// <summary>
-		/// Starts a program under Mono with the stand-in library on the search path.
+		/// Starts a program under Mono with the stand-in library on the search path; onError, if
+		/// given, gets each line that it writes on standard error.
 		/// </summary>
-		public static Process Start(string exe, string argument = null)
+		public static Process Start(string exe, string argument = null, DataReceivedEventHandler onError = null)
 		{
-			var info = new ProcessStartInfo("mono", "\"" + exe + "\"" + (argument == null ? "" : " \"" + argument + "\"")) { UseShellExecute = false };
+			var info = new ProcessStartInfo("mono", "\"" + exe + "\"" + (argument == null ? "" : " \"" + argument + "\"")) { UseShellExecute = false, RedirectStandardError = onError != null };
 			info.EnvironmentVariables["LD_LIBRARY_PATH"] = Bin;
-			return Process.Start(info);
+			var process = Process.Start(info);
+			if(onError != null)
+			{
+				process.ErrorDataReceived += onError;
+				process.BeginErrorReadLine();
+			}
+			return process;
 		}
 		
 		/// <summary>

@@ -38,14 +38,17 @@ namespace SimpleAdventureGameMaker.Tests
 				bool exited = process.WaitForExit(20000);
 				if(!exited) process.Kill();
 				Assert.True(exited);
+				Assert.Equal(0, process.ExitCode);
 				return caption;
 			}
 		}
 		
 		[Fact]
-		public void MissingPictureEndsInTheErrorBox()
+		public void MissingFileEndsInTheErrorBox()
 		{
 			Assert.Equal("SAGMエラー: System.IO.FileNotFoundException", ErrorBoxOf("a<BG=nothing>b"));
+			Assert.Equal("SAGMエラー: System.IO.FileNotFoundException", ErrorBoxOf("a<MUSIC=nothing>b<W=30>"));
+			Assert.Equal("SAGMエラー: System.IO.FileNotFoundException", ErrorBoxOf("a<SOUND=nothing>b<W=30>"));
 		}
 		
 		[Fact]
@@ -133,6 +136,28 @@ namespace SimpleAdventureGameMaker.Tests
 			var game = Pack(Game.Folder("$title", "Packed text<W=60>"));
 			Directory.Delete(Path.ChangeExtension(game, null), true);
 			Assert.True(PlayShows(game, c => c.GetBrightness() > 0.9f));
+		}
+		
+		[Fact]
+		public void PackedGameLoopsEachTrackFromItsOwnFile()
+		{
+			var folder = Game.Folder("$title", "<MUSIC=a><W=15><MUSIC=b><W=15>");
+			File.WriteAllBytes(Path.Combine(folder, "a.mid"), new byte[] { 1 });
+			File.WriteAllBytes(Path.Combine(folder, "b.mid"), new byte[] { 2 });
+			var game = Pack(folder);
+			Directory.Delete(folder, true);
+			// The first byte of the file that PlaySound is asked to loop, read as soon as it is asked.
+			var played = new System.Collections.Generic.List<byte>();
+			using(var process = Game.Start(game, null, (sender, e) =>
+			{
+				var path = e.Data != null && e.Data.StartsWith("PlaySound: play ") ? e.Data.Substring(16).Replace(" (loop)", "") : "";
+				if(File.Exists(path)) played.Add(File.ReadAllBytes(path)[0]);
+			}))
+			{
+				Assert.True(process.WaitForExit(30000));
+				process.WaitForExit();
+			}
+			Assert.Equal(new byte[] { 1, 2 }, played.ToArray());
 		}
 		
 		[Fact]

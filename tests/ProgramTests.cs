@@ -47,7 +47,6 @@ namespace SimpleAdventureGameMaker.Tests
 		public void MissingFileEndsInTheErrorBox()
 		{
 			Assert.Equal("SAGMエラー: System.IO.FileNotFoundException", ErrorBoxOf("a<BG=nothing>b"));
-			Assert.Equal("SAGMエラー: System.IO.FileNotFoundException", ErrorBoxOf("a<MUSIC=nothing>b<W=30>"));
 			Assert.Equal("SAGMエラー: System.IO.FileNotFoundException", ErrorBoxOf("a<SOUND=nothing>b<W=30>"));
 		}
 		

@@ -37,9 +37,9 @@ namespace  SimpleAdventureGameMaker
 			else
 			{
 				Image = new Bitmap(Program.Window.ClientSize.Width, Program.Window.ClientSize.Height);
-				var gg = Graphics.FromImage(Image);
-				gg.Clear(Color.Black);
-				gg.Dispose();
+				var graphics = Graphics.FromImage(Image);
+				graphics.Clear(Color.Black);
+				graphics.Dispose();
 			}
 		}
 		

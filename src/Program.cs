@@ -102,7 +102,7 @@ namespace SimpleAdventureGameMaker
 					Window.Text = Manager.Literater.Read<string>();
 					// Loose-file fallback looks in a folder named after the executable, such as
 					// game.exe falling back to game\.
-					Manager.Sets(GetWithoutExtension(System.Windows.Forms.Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar);
+					Manager.SetContentDirectory(GetWithoutExtension(System.Windows.Forms.Application.ExecutablePath) + System.IO.Path.DirectorySeparatorChar);
 					// Each entry header is followed directly by its bytes; store the data
 					// position, then skip Size bytes to reach the next header.
 					for(int i = Manager.Literater.Read<int>(); 0 < i; i--)
@@ -125,7 +125,7 @@ namespace SimpleAdventureGameMaker
 					else
 					{
 						Window.Text = System.IO.Path.GetFileNameWithoutExtension(args[1]);
-						Manager.Sets(System.IO.Path.GetDirectoryName(args[1]) + System.IO.Path.DirectorySeparatorChar);
+						Manager.SetContentDirectory(System.IO.Path.GetDirectoryName(args[1]) + System.IO.Path.DirectorySeparatorChar);
 						Run(System.IO.Path.GetFileNameWithoutExtension(args[1]), GetWithoutExtension(args[1]), true);
 					}
 				}

@@ -615,7 +615,7 @@ namespace SimpleAdventureGameMaker
 
         private readonly List<char> IgnoreCharList = new List<char>(new char[] { ' ', '　', '\t', '\r', '\n' });
         private readonly List<char> SignCharList = new List<char>(new char[] { '!', '$', '?' });
-        private readonly List<char> TaleBannedCharList = new List<char>("“〝‘([{<「『［〔【〈《（｛＜≪".ToCharArray());
+        private readonly List<char> TailBannedCharList = new List<char>("“〝‘([{<「『［〔【〈《（｛＜≪".ToCharArray());
         private readonly List<char> HeadBannedCharList = new List<char>("\"!%)+-;:}]>?,.，．！”〟％’′＋ー～；：？、。゜゛」』］〕】〉》）｝＞≫".ToCharArray());
         private readonly List<char> WaitCharList = new List<char>(",.、。，．…".ToCharArray());
         public SAGM(int width, int height)
@@ -1330,7 +1330,7 @@ namespace SimpleAdventureGameMaker
                             Memory.AddData(new TextData(byteLength, chr));
                             Memory.AddLine(new TextDataLine(Memory.Indent));
                         }
-                        else if ((lineLength + Memory.Indent) >= Memory.TextCols && TaleBannedCharList.Contains(chr))
+                        else if ((lineLength + Memory.Indent) >= Memory.TextCols && TailBannedCharList.Contains(chr))
                         {
                             Memory.AddReadyFirst(new TextDataReady(chr));
                             chr = '\n';

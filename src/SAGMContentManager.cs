@@ -118,7 +118,7 @@ namespace SimpleAdventureGameMaker
 			}
 		}
 		
-		public void Sets(string contentDirectory) { ContentDirectory = contentDirectory; }
+		public void SetContentDirectory(string contentDirectory) { ContentDirectory = contentDirectory; }
 		
 		/// <summary>
 		/// Disposing closes the shared reader, so loaded content objects can no longer seek or read

@@ -37,7 +37,7 @@ namespace SimpleAdventureGameMaker.Tests
 		{
 			typeof(Program).GetProperty("Window").SetValue(null, new Main());
 			typeof(Program).GetProperty("Manager").SetValue(null, new SAGMContentManager(typeof(Program).Assembly.Location));
-			Program.Manager.Sets(folder + Path.DirectorySeparatorChar);
+			Program.Manager.SetContentDirectory(folder + Path.DirectorySeparatorChar);
 			var sagm = new SAGM(640, 480);
 			var deadline = DateTime.Now.AddSeconds(30);
 			using(var timer = new Timer { Interval = 20 })

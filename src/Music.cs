@@ -1,9 +1,6 @@
 using System;
-using System.Windows.Forms;
-using System.Drawing;
 using System.Media;
 using System.IO;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace SimpleAdventureGameMaker
 {

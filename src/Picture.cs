@@ -32,7 +32,7 @@ namespace  SimpleAdventureGameMaker
 			Dispose();
 			if (!(Name = name).Equals(""))
 			{
-				Image = Program.Manager.LoadImage(Name = name);
+				Image = Program.Manager.LoadImage(Name);
 			}
 			else
 			{

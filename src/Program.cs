@@ -8,7 +8,7 @@ namespace SimpleAdventureGameMaker
 			= System.Globalization.CultureInfo.CurrentCulture.CompareInfo;
 		
 		public static readonly string SAGMTempDirectory
-			= System.IO.Path.Combine(System.IO.Path.GetTempPath(), "");
+			= System.IO.Path.GetTempPath();
 		
 		public const string SAGMMemoryExtension = ".sagm";
 		public const string SAGMMark = "SAGM";
@@ -83,12 +83,12 @@ namespace SimpleAdventureGameMaker
 		{
 			System.Windows.Forms.Application.EnableVisualStyles();
 			System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-			using(var manager = Manager = new SAGMContentManager
+			using(Manager = new SAGMContentManager
 				(System.Windows.Forms.Application.ExecutablePath))
 			{
 				var args = System.Environment.GetCommandLineArgs();
-				var window = Window = new Main();
-				window.Text = System.Windows.Forms.Application.ProductName + " " + System.Windows.Forms.Application.ProductVersion;
+				Window = new Main();
+				Window.Text = System.Windows.Forms.Application.ProductName + " " + System.Windows.Forms.Application.ProductVersion;
 				Window.ClientSize = new System.Drawing.Size(320, 0);
 				
 				// A packed executable ends with the SAGM mark as a length-prefixed string: one

@@ -241,7 +241,7 @@ namespace SimpleAdventureGameMaker
             });
 
             // コメント
-            Add("!", (close, args) =>
+            Add(CommandComment, (close, args) =>
             {
                 IsComment = !close;
                 return "";

@@ -5,8 +5,6 @@ namespace SimpleAdventureGameMaker
 {
 	internal static class SAGMCompiler
 	{
-		private const string StartPath = "$title";
-		
 		public static void Compile(string folderPath)
 		{
 			// Output is written next to the folder, such as C:\game producing C:\game.exe,
@@ -25,7 +23,7 @@ namespace SimpleAdventureGameMaker
 				// Write order must match the loader: title, count, header and bytes per file,
 				// start name, begin offset, mark.
 				result.Write(Path.GetFileName(folderPath));
-				result.Write((int)paths.Length);
+				result.Write(paths.Length);
 				foreach(var path in paths)
 				{
 					// Progress percentage, such as 3 * 100 / 8 = 37 with integer division.
@@ -36,9 +34,9 @@ namespace SimpleAdventureGameMaker
 					result.Write(content);
 					result.WriteBytes(File.ReadAllBytes(path));
 				}
-				result.Write(StartPath);
-				result.Write((long)begin);
-				result.Write((string)Program.SAGMMark);
+				result.Write(Program.SAGMTitleTextFile);
+				result.Write(begin);
+				result.Write(Program.SAGMMark);
 			}
 		}
 	}

@@ -1265,9 +1265,8 @@ namespace SimpleAdventureGameMaker
             else if (Memory.Wait < 0)
             {
                 // An A press moves -1 to 0, which resumes the script. It moves -3 to -2, which
-                // then clears on the next frame. The queued "C" and "K" pair leaves -3 behind in
-                // this way, because "C" sets -2 and "K" then subtracts... in effect, the page
-                // waits for a key and then clears.
+                // then clears on the next frame. At a full page "K" is queued to run before "C",
+                // so the page waits for a key and then clears.
                 if ((Memory.Wait == -1 || Memory.Wait == -3) && InputA.Once)
                 {
                     Memory.Wait++;
